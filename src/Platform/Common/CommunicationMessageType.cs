@@ -1,0 +1,10 @@
+namespace Brimerel.MIP.Platform.Common
+{
+	/// <summary>
+	/// Where a communication message comes from.
+	/// </summary>
+	public enum CommunicationMessageType
+	{
+		Device
+	}
+}
