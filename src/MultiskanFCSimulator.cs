@@ -55,6 +55,8 @@ namespace Brimerel.MIP.Reader.MultiskanFC.Simulator
 		private int _wellPointsX = 1;
 		private int _wellPointsY = 1;
 		private bool _sre = true;
+		private volatile bool _communicationError;
+		private TimeSpan _verResponseDelay = TimeSpan.Zero;
 
 		public event EventHandler<CommunicationMessageEventArgs> CommunicationError = delegate { };
 
@@ -81,6 +83,17 @@ namespace Brimerel.MIP.Reader.MultiskanFC.Simulator
 
 		public bool SendCommand(string command)
 		{
+			// While a communication error is switched on, commands are refused instead of queued.
+			if (_communicationError)
+			{
+				EventHelper.RaiseEvent(this.CommunicationError, this, new CommunicationMessageEventArgs
+				{
+					Message = command,
+					Type = CommunicationMessageType.Device
+				});
+				return false;
+			}
+
 			SendCommandInternal(command);
 			return true;
 		}
@@ -156,10 +169,12 @@ namespace Brimerel.MIP.Reader.MultiskanFC.Simulator
 
 		public void SetCommunicationError(bool enable)
 		{
+			_communicationError = enable;
 		}
 
 		public void SetVerResponseDelay(TimeSpan duration)
 		{
+			_verResponseDelay = duration;
 		}
 
 		private static ResultProvider CreateResultProvider(IEnumerable<double> values)
@@ -1006,6 +1021,7 @@ namespace Brimerel.MIP.Reader.MultiskanFC.Simulator
 						AddResponse("TEM END 0");
 						break;
 					case "VER":
+						Thread.Sleep(_verResponseDelay);
 						AddResponse("VER " + DefaultInstrumentName + " 1.00.94 " + _serialNumber);
 						AddResponse("VER END 0");
 						break;
