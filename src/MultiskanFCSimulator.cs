@@ -719,8 +719,9 @@ namespace Brimerel.MIP.Reader.MultiskanFC.Simulator
 								}
 							}
 
-							AddResponse("DEF END 0");
+							// Marked before the END line, so a host that saves on that line saves the new filter.
 							_changed = true;
+							AddResponse("DEF END 0");
 							break;
 						}
 					case "EAK":
@@ -859,8 +860,8 @@ namespace Brimerel.MIP.Reader.MultiskanFC.Simulator
 						break;
 					case "PUT":
 						SetUserData(args);
-						AddResponse("PUT END 0");
 						_changed = true;
+						AddResponse("PUT END 0");
 						break;
 					case "REP":
 						{
