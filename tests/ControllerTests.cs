@@ -34,7 +34,25 @@ namespace Brimerel.MIP.Reader.MultiskanFC.Simulator.Tests
 				host.Simulator.SendCommand("VER");
 				Assert.Equal("VER", host.Next());
 				Assert.StartsWith("VER Multiskan", host.Next());
-				Assert.True(stopwatch.ElapsedMilliseconds >= 500, stopwatch.ElapsedMilliseconds + " ms");
+				// Sleep and Stopwatch may differ by a millisecond or so.
+				Assert.True(stopwatch.ElapsedMilliseconds >= 495, stopwatch.ElapsedMilliseconds + " ms");
+			}
+		}
+
+		[Fact]
+		public void StatusHoldsUntilEakAndHighNextCommandStatusChangesOneLine()
+		{
+			using (Host host = new Host())
+			{
+				host.Simulator.Controller.SetStatus(7);
+				Assert.Equal("VER END 7", host.Run("VER")[2]);
+				Assert.Equal(new[] { "REP", "REP END 7" }, host.Run("REP"));
+				Assert.Equal(new[] { "EAK", "EAK 7", "EAK END 0" }, host.Run("EAK"));
+				Assert.Equal(new[] { "EAK", "EAK END 0" }, host.Run("EAK"));
+
+				host.Simulator.Controller.SetNextCommandStatus(100);
+				Assert.Equal(new[] { "REP", "REP END 100" }, host.Run("REP"));
+				Assert.Equal(new[] { "REP", "REP END 0" }, host.Run("REP"));
 			}
 		}
 	}
