@@ -186,7 +186,8 @@ namespace Brimerel.MIP.Reader.MultiskanFC.Simulator
 
 		/// <summary>
 		/// Maps the sampling time code 0 to 14 to ticks of 10 ms, e.g. code 11 gives 7 ticks, a 70
-		/// ms sleep per well. Any other code throws, which stops the ticker thread.
+		/// ms sleep per well. Any other code throws, which ends the measurement without its END
+		/// line.
 		/// </summary>
 		private static int GetSamplingTimeInTicks(int samplingTimeValue)
 		{
@@ -599,7 +600,10 @@ namespace Brimerel.MIP.Reader.MultiskanFC.Simulator
 			}
 			catch (Exception)
 			{
-				throw;
+				// A command whose arguments fail is dropped after its echo: the mutex taken for it
+				// is let go and no timer stays active, so later commands still run.
+				_activetimer = -1;
+				_mutex.ReleaseMutex();
 			}
 		}
 

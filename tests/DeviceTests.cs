@@ -49,6 +49,11 @@ namespace Brimerel.MIP.Reader.MultiskanFC.Simulator.Tests
 
 				host.Run("WAI 3 0");
 				Assert.Equal(new[] { "WAI", "WAI END 100" }, host.Run("WAI 3"));
+
+				// A command that fails on its arguments answers only its echo; later ones still run.
+				host.Simulator.SendCommand("FIL");
+				host.Simulator.SendCommand("WAI 7");
+				Assert.Equal(new[] { "FIL", "WAI", "REP", "REP END 0" }, host.Run("REP"));
 			}
 		}
 
