@@ -1180,13 +1180,9 @@ namespace Brimerel.MIP.Reader.MultiskanFC.Simulator
 		{
 			// ESC is not queued. It ends any running wait and aborts at once, even while a
 			// measurement holds the mutex.
-			if (command == "\u001b")
+			if (command == BrimerelDevice.AbortCommand)
 			{
 				_endtimer = true;
-			}
-
-			if (command == "\u001b")
-			{
 				SendAbortCommand();
 				return;
 			}
