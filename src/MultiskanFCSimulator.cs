@@ -86,7 +86,7 @@ namespace Brimerel.MIP.Reader.MultiskanFC.Simulator
 			// While a communication error is switched on, commands are refused instead of queued.
 			if (_communicationError)
 			{
-				EventHelper.RaiseEvent(this.CommunicationError, this, new CommunicationMessageEventArgs
+				EventHelper.RaiseEvent(CommunicationError, this, new CommunicationMessageEventArgs
 				{
 					Message = command,
 					Type = CommunicationMessageType.Device
@@ -305,7 +305,7 @@ namespace Brimerel.MIP.Reader.MultiskanFC.Simulator
 		/// </summary>
 		private void InitializeSimulator()
 		{
-			_timers[0] = (_timers[1] = (_timers[2] = (_timers[3] = (_timers[4] = (_timers[5] = 0)))));
+			_timers[0] = _timers[1] = _timers[2] = _timers[3] = _timers[4] = _timers[5] = 0;
 			_measurementPoints = CreateMeasurementPointArray(12, 8, 1, 1, setAllPoints: true);
 			LoadSettingsInternal();
 			_simuthread = new Thread(SimuTicker);
@@ -332,9 +332,7 @@ namespace Brimerel.MIP.Reader.MultiskanFC.Simulator
 
 		private void ClearPropertyValue(string name)
 		{
-			string value;
-
-			_properties.TryRemove(name, out value);
+			_properties.TryRemove(name, out _);
 		}
 
 		/// <summary>
@@ -428,9 +426,8 @@ namespace Brimerel.MIP.Reader.MultiskanFC.Simulator
 		/// </summary>
 		private void AddResponse(string val)
 		{
-			string response = null;
-			int endIndex = 0;
-			endIndex = val.IndexOf(" END 0", StringComparison.Ordinal);
+			string response;
+			int endIndex = val.IndexOf(" END 0", StringComparison.Ordinal);
 			if (_errorCode != 0 && endIndex != -1)
 			{
 				response = val.Substring(0, endIndex + 1) + "END " + _errorCode;
@@ -459,7 +456,7 @@ namespace Brimerel.MIP.Reader.MultiskanFC.Simulator
 
 		private void OnNewResponse(string response)
 		{
-			EventHelper.RaiseEvent(this.NewResponse, this, new CommunicationMessageEventArgs
+			EventHelper.RaiseEvent(NewResponse, this, new CommunicationMessageEventArgs
 			{
 				Message = response,
 				Type = CommunicationMessageType.Device
@@ -540,7 +537,7 @@ namespace Brimerel.MIP.Reader.MultiskanFC.Simulator
 					// Filters with a zero wavelength are not written.
 					if (filter.Wavelength != 0)
 					{
-						streamWriter.WriteLine(string.Format("{0} {1} {2} {3} {4}", filter.Position, filter.Wavelength, filter.Added.ToString("dd.MM.yyyy HH:mm", CultureInfo.InvariantCulture), filter.Id.ToString(), filter.Name));
+						streamWriter.WriteLine(string.Format("{0} {1} {2} {3} {4}", filter.Position, filter.Wavelength, filter.Added.ToString("dd.MM.yyyy HH:mm", CultureInfo.InvariantCulture), filter.Id, filter.Name));
 					}
 				}
 
@@ -653,8 +650,7 @@ namespace Brimerel.MIP.Reader.MultiskanFC.Simulator
 					}
 					else if (_sre)
 					{
-						string statusResponse = $"SRE 4 {_activetimer} {remaining}";
-						AddResponse(statusResponse);
+						AddResponse($"SRE 4 {_activetimer} {remaining}");
 						_sre = false;
 					}
 
@@ -1197,10 +1193,8 @@ namespace Brimerel.MIP.Reader.MultiskanFC.Simulator
 		/// Types 5 to 8 do the same column by column. Any other type gives an empty list, so a
 		/// measurement returns no values.
 		/// </summary>
-		private List<WellPosition> GetWellOrder(int type, int wellsx, int wellsy)
+		private List<WellPosition> GetWellOrder(int type, int columns, int rows)
 		{
-			int columns = wellsx;
-			int rows = wellsy;
 			List<WellPosition> order = new List<WellPosition>();
 			switch (type)
 			{
