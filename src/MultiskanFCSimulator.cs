@@ -272,14 +272,7 @@ namespace Brimerel.MIP.Reader.MultiskanFC.Simulator
 				bool[] bits = new bool[4];
 				for (int i = 0; i < 4; i++)
 				{
-					if (IsBitSet(digit, i))
-					{
-						bits[i] = true;
-					}
-					else
-					{
-						bits[i] = false;
-					}
+					bits[i] = IsBitSet(digit, i);
 				}
 
 				return bits;
@@ -291,12 +284,7 @@ namespace Brimerel.MIP.Reader.MultiskanFC.Simulator
 		private static bool IsBitSet(int value, int bitIndex)
 		{
 			int mask = 1 << bitIndex;
-			if ((value & mask) == mask)
-			{
-				return true;
-			}
-
-			return false;
+			return (value & mask) == mask;
 		}
 
 		/// <summary>
