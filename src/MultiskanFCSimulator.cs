@@ -1005,8 +1005,8 @@ namespace Brimerel.MIP.Reader.MultiskanFC.Simulator
 							}
 						}
 
-						string val = ((int)(_temperature * 10m)).ToString();
-						AddResponse("TEM " + val + " " + val + " " + val + " " + val + " " + val);
+						string temperatureText = ((int)(_temperature * 10m)).ToString();
+						AddResponse("TEM " + temperatureText + " " + temperatureText + " " + temperatureText + " " + temperatureText + " " + temperatureText);
 						AddResponse("TEM END 0");
 						break;
 					case "VER":
